@@ -98,7 +98,7 @@ public static class Installer
         // An install.json already in the home is never replaced by the defaults.
         if (!movedIn && !File.Exists(homeInstall))
             File.WriteAllText(homeInstall, JsonSerializer.Serialize(
-                new { serverUrl = "https://api.gameserver.example/", patchUrl = "https://dl.gameserver.example/", autoUpdate = true }),
+                new { serverUrl = LauncherConfig.BuiltInServer, patchUrl = LauncherConfig.BuiltInPatch, autoUpdate = true }),
                 new UTF8Encoding(false));
 
         // With no game folder saved yet, remember the client found in the default place.

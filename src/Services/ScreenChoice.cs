@@ -38,6 +38,12 @@ public readonly record struct ScreenSize(int Width, int Height)
     }
 }
 
+public enum ScreenMode
+{
+    Windowed,
+    Fullscreen
+}
+
 public sealed record ScreenChoice(ScreenMode Mode, ScreenSize Size);
 
 public sealed record Display(ScreenSize Native, ScreenSize Physical, int ScalePercent,

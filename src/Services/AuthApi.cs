@@ -81,7 +81,7 @@ public sealed class AuthApi
             case 429:
                 throw new TooManyAttemptsException();
         }
-        Unreachable(answer);
+        EnsureSuccess(answer);
         try
         {
             using var document = JsonDocument.Parse(body);
@@ -105,7 +105,7 @@ public sealed class AuthApi
     private async Task<T> ReadAsync<T>(HttpMethod method, string path, string token, object? content)
     {
         using var answer = await SendAsync(method, path, token, content);
-        Unreachable(answer);
+        EnsureSuccess(answer);
         try
         {
             return await answer.Content.ReadFromJsonAsync<T>()
@@ -135,7 +135,7 @@ public sealed class AuthApi
     }
 
     /// <summary>Cualquier código que no sea de éxito se cuenta como servidor inalcanzable.</summary>
-    private static void Unreachable(HttpResponseMessage answer)
+    private static void EnsureSuccess(HttpResponseMessage answer)
     {
         if (!answer.IsSuccessStatusCode)
             throw new HttpRequestException($"No se puede conectar con el servidor de cuentas (código {(int)answer.StatusCode}). Prueba más tarde.");

@@ -6,15 +6,17 @@ namespace CalbeFen.Launcher.Tests;
 
 public class AuthApiTests
 {
-    private static AuthApi Answering(HttpStatusCode code, string body, Answers? answers = null) =>
-        new("http://127.0.0.1:5080/", new HttpClient(answers ?? new Answers(_ => new HttpResponseMessage(code) { Content = new StringContent(body) })));
+    private static AuthApi Answering(Answers answers) => new("http://127.0.0.1:5080/", new HttpClient(answers));
+
+    private static AuthApi Answering(HttpStatusCode code, string body = "") =>
+        Answering(new Answers(_ => new HttpResponseMessage(code) { Content = new StringContent(body) }));
 
     [Fact]
     public async Task Login_hands_back_the_token()
     {
         var answers = new Answers(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"token":"t-1"}""") });
 
-        Assert.Equal("t-1", await Answering(0, "", answers).LoginAsync("ana", "clave"));
+        Assert.Equal("t-1", await Answering(answers).LoginAsync("ana", "clave"));
         Assert.Equal(["POST http://127.0.0.1:5080/account/login"], answers.Asked);
     }
 
@@ -34,13 +36,13 @@ public class AuthApiTests
     [Fact]
     public async Task No_answer_says_the_server_cannot_be_reached()
     {
-        var api = Answering(0, "", new Answers(_ => throw new HttpRequestException("caído")));
+        var api = Answering(new Answers(_ => throw new HttpRequestException("caído")));
 
         var error = await Assert.ThrowsAsync<HttpRequestException>(() => api.LoginAsync("ana", "clave"));
         Assert.Contains("No se puede conectar", error.Message);
         Assert.False(await api.StatusAsync());
-        Assert.False(await Answering(HttpStatusCode.ServiceUnavailable, "").StatusAsync());
-        Assert.True(await Answering(HttpStatusCode.OK, "").StatusAsync());
+        Assert.False(await Answering(HttpStatusCode.ServiceUnavailable).StatusAsync());
+        Assert.True(await Answering(HttpStatusCode.OK).StatusAsync());
     }
 
     [Fact]
@@ -53,7 +55,7 @@ public class AuthApiTests
                     ? """{"name":"Ana","britezoTon":1500,"role":"Jugador","characters":[{"name":"Alba","level":40,"heroLevel":2,"jobLevel":12,"className":"Maga"}]}"""
                     : """{"ok":false,"reason":"expired","britezoTon":1500,"added":0}""")
         });
-        var api = Answering(0, "", answers);
+        var api = Answering(answers);
 
         var desk = await api.DeskAsync("t-1");
         var coupon = await api.RedeemAsync("t-1", "VIEJO");

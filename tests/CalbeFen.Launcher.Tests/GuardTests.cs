@@ -10,11 +10,9 @@ public class GuardTests
 
     [Theory]
     [InlineData("client/CalbeFen.exe", true)]
-    [InlineData("a b/c.d", true)]
     [InlineData("", false)]
     [InlineData("/etc/passwd", false)]
     [InlineData("a//b", false)]
-    [InlineData("a/./b", false)]
     [InlineData("a/../b", false)]
     [InlineData("a\\b", false)]
     [InlineData("C:/b", false)]

@@ -55,9 +55,9 @@ public sealed class ArtLibrary
                     foreach (var property in focus.EnumerateObject())
                         if (property.Value is { ValueKind: JsonValueKind.Array } pair && pair.GetArrayLength() >= 2)
                             library._focus[property.Name] = new Point(Math.Clamp(pair[0].GetDouble(), 0, 1), Math.Clamp(pair[1].GetDouble(), 0, 1));
-                if (root.TryGetProperty("bannerSeconds", out var bs) && bs.TryGetDouble(out var bSeconds))
+                if (root.TryGetProperty("bannerSeconds", out var bs) && bs.ValueKind is JsonValueKind.Number && bs.TryGetDouble(out var bSeconds))
                     library.BannerSeconds = Math.Clamp(bSeconds, 2, 120);
-                if (root.TryGetProperty("backgroundSeconds", out var ks) && ks.TryGetDouble(out var kSeconds))
+                if (root.TryGetProperty("backgroundSeconds", out var ks) && ks.ValueKind is JsonValueKind.Number && ks.TryGetDouble(out var kSeconds))
                     library.BackgroundSeconds = Math.Clamp(kSeconds, 10, 600);
                 if (root.TryGetProperty("backgrounds", out var list) && list.ValueKind is JsonValueKind.Array)
                 {

@@ -53,11 +53,11 @@ public static class NewsStore
                 new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
 
             JsonElement element = document.RootElement;
-            // Accepts either a bare array or an object with "items". The default element has kind
-            // Undefined and so falls through to the placeholder.
+            // Accepts either a bare array or an object with "items". Any other root gives the default
+            // element, whose kind is Undefined, and so falls through to the placeholder.
             JsonElement array = element.ValueKind == JsonValueKind.Array
                 ? element
-                : element.TryGetProperty("items", out JsonElement item) ? item : default;
+                : element.ValueKind == JsonValueKind.Object && element.TryGetProperty("items", out JsonElement item) ? item : default;
 
             if (array.ValueKind != JsonValueKind.Array)
             {
@@ -113,8 +113,10 @@ public static class NewsStore
 
     private static string Text(JsonElement element, string name)
     {
-        // Never returns null, which keeps the string calls in Load safe.
-        return element.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String
+        // Never returns null, which keeps the string calls in Load safe; an entry that is not an
+        // object reads as one with no fields.
+        return element.ValueKind == JsonValueKind.Object
+            && element.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String
             ? value.GetString() ?? ""
             : "";
     }

@@ -55,10 +55,10 @@ public sealed class ArtLibrary
                     foreach (var property in focus.EnumerateObject())
                         if (property.Value is { ValueKind: JsonValueKind.Array } pair && pair.GetArrayLength() >= 2)
                             library._focus[property.Name] = new Point(Math.Clamp(pair[0].GetDouble(), 0, 1), Math.Clamp(pair[1].GetDouble(), 0, 1));
-                if (root.TryGetProperty("bannerSeconds", out var bs) && bs.ValueKind is JsonValueKind.Number && bs.TryGetDouble(out var bSeconds))
-                    library.BannerSeconds = Math.Clamp(bSeconds, 2, 120);
-                if (root.TryGetProperty("backgroundSeconds", out var ks) && ks.ValueKind is JsonValueKind.Number && ks.TryGetDouble(out var kSeconds))
-                    library.BackgroundSeconds = Math.Clamp(kSeconds, 10, 600);
+                if (root.TryGetProperty("bannerSeconds", out var bannerTiming) && bannerTiming.ValueKind is JsonValueKind.Number && bannerTiming.TryGetDouble(out var bannerSeconds))
+                    library.BannerSeconds = Math.Clamp(bannerSeconds, 2, 120);
+                if (root.TryGetProperty("backgroundSeconds", out var backgroundTiming) && backgroundTiming.ValueKind is JsonValueKind.Number && backgroundTiming.TryGetDouble(out var backgroundSeconds))
+                    library.BackgroundSeconds = Math.Clamp(backgroundSeconds, 10, 600);
                 if (root.TryGetProperty("backgrounds", out var list) && list.ValueKind is JsonValueKind.Array)
                 {
                     var names = list.EnumerateArray().Where(b => b.ValueKind is JsonValueKind.String)
@@ -69,10 +69,10 @@ public sealed class ArtLibrary
                         library.Backgrounds = names;
                 }
 
-                if (root.TryGetProperty("banners", out var bs2) && bs2.ValueKind is JsonValueKind.Array)
+                if (root.TryGetProperty("banners", out var banners) && banners.ValueKind is JsonValueKind.Array)
                 {
                     var definitions = new List<BannerInfo>();
-                    foreach (var banner in bs2.EnumerateArray())
+                    foreach (var banner in banners.EnumerateArray())
                     {
                         var file = Text(banner, "file");
                         // Banners without a file are skipped; a missing title or subtitle becomes

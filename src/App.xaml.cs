@@ -133,7 +133,7 @@ public partial class App : Application
     /// <summary>Reinicio tras actualizar: arranca el exe recién escrito.</summary>
     public static bool RestartAfterUpdate(string expectedSha256)
     {
-        string exe = Environment.ProcessPath ?? Path.Combine(LauncherConfig.InstallRoot, "CalbeFen.Launcher.exe");
+        string exe = Environment.ProcessPath ?? Path.Combine(LauncherConfig.InstallRoot, Installer.ExeName);
 
         // No se reinicia a ciegas: si lo que ha quedado no es el build del manifiesto, se queda abierto.
         string actual;
@@ -173,11 +173,11 @@ public partial class App : Application
     private bool OfferInstall()
     {
         bool dev = !LauncherConfig.IsRelease;
-        string mensaje =
+        string message =
             "CalbeFen no está instalado en este equipo.\n\n" +
             "¿Instalarlo ahora? Se instala solo para tu usuario (sin permisos de administrador) en\n" + Installer.InstallDir +
             "\ncon accesos directos en el escritorio y en el menú Inicio. Se desinstala desde Configuración → Aplicaciones.";
-        if (MessageBox.Show(mensaje, "Instalar CalbeFen", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+        if (MessageBox.Show(message, "Instalar CalbeFen", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
         {
             // A non-release build closes when install is declined. A release build records the
             // refusal and keeps running from its current folder.

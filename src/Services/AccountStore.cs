@@ -93,8 +93,8 @@ public static class AccountStore
         try
         {
             // Un .tmp que quedó de una escritura cortada se borra antes que nada.
-            foreach (var stale in new[] { path + ".tmp" })
-                if (File.Exists(stale)) File.Delete(stale);
+            var stale = path + ".tmp";
+            if (File.Exists(stale)) File.Delete(stale);
 
             // This uses the same 1 MiB cap as Load, so an oversized file is neither read nor
             // rewritten.

@@ -55,7 +55,7 @@ public static class LauncherConfig
     {
         return string.IsNullOrWhiteSpace(settings.ServerUrl)
             ? null
-            : settings.ServerUrl.TrimEnd('/') + "/api/v1/patch/";
+            : settings.ServerUrl.TrimEnd('/') + "/" + PatchPath;
     }
 
     /// <summary>Si el cliente verificado por manifiesto es la única vía de arranque: hay

@@ -16,4 +16,4 @@ public sealed record ServerSettings(string ServerUrl, string PatchUrl, bool Auto
                 : ServerUrl;
         }
     }
-};
+}
